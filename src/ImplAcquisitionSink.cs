@@ -1,0 +1,9 @@
+namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class ImplAcquisitionSink
+    {
+    }
+}
