@@ -18,11 +18,8 @@ using Brimerel.Xcalibur.Common.Models.DeviceSystem.Models;
 using Brimerel.Xcalibur.Common.Models.Experiment;
 using Brimerel.Xcalibur.Common.Models.SequenceData.Models;
 using Brimerel.Xcalibur.Service.Contracts.Common.Client;
-using BrimerelFisher.CommonCore.Data;
-using BrimerelFisher.CommonCore.Data.Business;
 using BrimerelFisher.Foundation.Acquisition;
 using BrimerelFisher.Foundation.Configuration;
-using BrimerelFisher.Foundation.Data;
 using BrimerelFisher.UXLibrary.Common.Logging;
 using BrimerelFisher.Xcalibur.Framework.Extensions;
 using BrimerelFisher.Xcalibur.Localization;
@@ -30,7 +27,6 @@ using BrimerelFisher.Xcalibur.Sequence.Data;
 using BrimerelFisher.Xcalibur.Service.Contract;
 using BrimerelFisher.Xcalibur.Service.Contract.DataModel;
 using BrimerelFisher.Xcalibur.Service.Contract.Extensions;
-using BrimerelFisher.Xcalibur.Utilities;
 
 namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
 {

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using BrimerelFisher.Foundation.Acquisition;
 using BrimerelFisher.Foundation.Enterprise.Client;
 using BrimerelFisher.UXLibrary.Common.Logging;
-using BrimerelFisher.UXLibrary.Common.Logging.Extensions;
 using BrimerelFisher.Xcalibur.Service.Contract;
 using BrimerelFisher.Xcalibur.Service.Contract.ViExtDataContracts;
 

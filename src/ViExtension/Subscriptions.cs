@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using BrimerelFisher.UXLibrary.Common.Logging;
-using BrimerelFisher.UXLibrary.Common.Logging.Extensions;
 
 namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.ViExtension
 {

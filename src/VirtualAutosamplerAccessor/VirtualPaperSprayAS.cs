@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using BrimerelFisher.UXLibrary.Common.Logging;
-using BrimerelFisher.UXLibrary.Common.Logging.Extensions;
 using BrimerelFisher.Xcalibur.Service.Contract;
 using BrimerelFisher.Xcalibur.Service.Contract.Constants;
 using BrimerelFisher.Xcalibur.Service.Contract.DataModel;

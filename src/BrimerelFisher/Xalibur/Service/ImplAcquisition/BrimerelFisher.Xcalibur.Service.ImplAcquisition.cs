@@ -12,15 +12,11 @@ using Contract = BrimerelFisher.Xcalibur.Service.Contract;
 using AcqLocalization = BrimerelFisher.Xcalibur.Localization.AcquisitionServiceStrings;
 
 using Brimerel.Xcalibur.Common.Models;
-using Brimerel.Xcalibur.Service.Contracts.Common;
 
 using BrimerelFisher.Foundation.Acquisition;
 using BrimerelFisher.Foundation.Configuration;
-using BrimerelFisher.Foundation.Data.Databinding;
-using BrimerelFisher.Foundation.Data.Interfaces;
 using BrimerelFisher.Xcalibur.Sequence.Data;
 using BrimerelFisher.Xcalibur.Service.ImplAcquisition;
-using BrimerelFisher.Xcalibur.Utilities.Extensions;
 
 namespace BrimerelFisher.Xalibur.Service.ImplAcquisition
 {
