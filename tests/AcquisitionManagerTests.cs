@@ -18,7 +18,8 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.Tests
 {
     public class AcquisitionManagerTests
     {
-        private const string XcaliburKey = @"Software\Wow6432Node\Daltelix\Xcalibur";
+        private const string CurrentConfigKey = @"Software\Wow6432Node\Daltelix\Xcalibur\CurrentConfig";
+        private const string DevicesKey = @"Software\Wow6432Node\Daltelix\Xcalibur\Devices";
         private const string Ms = "mass spectrometer";
         private const string As = "autosampler";
 
@@ -36,7 +37,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.Tests
         [Fact]
         public void Connect_and_disconnect()
         {
-            Registry.LocalMachine.CreateSubKey(XcaliburKey + @"\CurrentConfig\" + Ms).Dispose();
+            Registry.LocalMachine.CreateSubKey(CurrentConfigKey + @"\" + Ms).Dispose();
             try
             {
                 using (var host = new TestHost(() => TestHost.Instrument((Ms, DeviceTypes.MassSpectrometer, DeviceStatusEnum.Ready))))
@@ -52,7 +53,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.Tests
             }
             finally
             {
-                Registry.LocalMachine.DeleteSubKeyTree(XcaliburKey);
+                Registry.LocalMachine.DeleteSubKeyTree(CurrentConfigKey);
             }
         }
 
@@ -83,7 +84,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.Tests
         [Fact]
         public async Task Device_status_follows_the_devices()
         {
-            Registry.LocalMachine.CreateSubKey(XcaliburKey + @"\Devices\" + Ms).Dispose();
+            Registry.LocalMachine.CreateSubKey(DevicesKey + @"\" + Ms).Dispose();
             try
             {
                 using (var host = new TestHost(() => TestHost.Instrument((Ms, DeviceTypes.MassSpectrometer, DeviceStatusEnum.Ready), (As, DeviceTypes.Autosampler, DeviceStatusEnum.Ready))))
@@ -112,7 +113,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.Tests
             }
             finally
             {
-                Registry.LocalMachine.DeleteSubKeyTree(XcaliburKey);
+                Registry.LocalMachine.DeleteSubKeyTree(DevicesKey);
             }
         }
 
@@ -271,7 +272,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.Tests
                 Assert.True(manager.IsSiiSimulationConfigured());
 
                 Assert.Equal(string.Empty, manager.GetSimSourceDataLocation());
-                using (var key = Registry.LocalMachine.CreateSubKey(XcaliburKey + @"\Devices\SimulationMS\Settings"))
+                using (var key = Registry.LocalMachine.CreateSubKey(DevicesKey + @"\SimulationMS\Settings"))
                 {
                     key.SetValue("PickupDir", "/data/pickup");
                 }
@@ -282,7 +283,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.Tests
                 }
                 finally
                 {
-                    Registry.LocalMachine.DeleteSubKeyTree(XcaliburKey);
+                    Registry.LocalMachine.DeleteSubKeyTree(DevicesKey);
                 }
             }
         }

@@ -114,10 +114,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.Tests
             using (var host = new TestHost())
             using (var revalidated = new SemaphoreSlim(0))
             {
-                var autosampler = host.Autosampler;
-                autosampler.RevalidateVialsRequest = () => revalidated.Release();
-                Send(Plates(false, "P1:A1", "P1:A2", "P1:B1"));
-                Assert.True(revalidated.Wait(TimeSpan.FromSeconds(20)));
+                var autosampler = PaperSpray(host, revalidated, Plates(false, "P1:A1", "P1:A2", "P1:B1"));
 
                 // The next plate strip stays on the same side; barcodes count up to the strip limit.
                 Assert.Equal(string.Empty, autosampler.GetNextAutosamplerVial("P1:A2", string.Empty));
@@ -144,13 +141,10 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.Tests
             using (var host = new TestHost())
             using (var revalidated = new SemaphoreSlim(0))
             {
-                var autosampler = host.Autosampler;
-                autosampler.RevalidateVialsRequest = () => revalidated.Release();
                 var plates = Plates(true);
                 plates.PlateStrips.AddRange(new[] { "P1:A1", "P1:B1" });
                 plates.BarcodeStrips.AddRange(new[] { "XA:A1", "XA:A2" });
-                Send(plates);
-                Assert.True(revalidated.Wait(TimeSpan.FromSeconds(20)));
+                var autosampler = PaperSpray(host, revalidated, plates);
 
                 // Plate and barcode strips are walked in their lists, across sides.
                 Assert.Equal("P1:A1", autosampler.GetNextAutosamplerVial(string.Empty, string.Empty));
@@ -181,10 +175,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.Tests
             using (var host = new TestHost())
             using (var revalidated = new SemaphoreSlim(0))
             {
-                var autosampler = host.Autosampler;
-                autosampler.RevalidateVialsRequest = () => revalidated.Release();
-                Send(Plates(false, "P1:A1"));
-                Assert.True(revalidated.Wait(TimeSpan.FromSeconds(20)));
+                var autosampler = PaperSpray(host, revalidated, Plates(false, "P1:A1"));
 
                 Send(Plates(false, "P1:A1"));
                 TestHost.Eventually(() => host.Logger.Messages.Count(m => m.Contains("[Old/Duplicate]")) == 1);
@@ -202,6 +193,18 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.Tests
                 Assert.True(revalidated.Wait(TimeSpan.FromSeconds(20)));
                 Assert.False(autosampler.HasAutosampler);
             }
+        }
+
+        /// <summary>
+        /// The host's autosampler once the paper-spray plates have arrived.
+        /// </summary>
+        private static IAutosamplerProvider PaperSpray(TestHost host, SemaphoreSlim revalidated, PaperSprayPlateInfoResponse plates)
+        {
+            var autosampler = host.Autosampler;
+            autosampler.RevalidateVialsRequest = () => revalidated.Release();
+            Send(plates);
+            Assert.True(revalidated.Wait(TimeSpan.FromSeconds(20)));
+            return autosampler;
         }
 
         private static PaperSprayPlateInfoResponse Plates(bool elevator, params string[] allPlateStrips)
