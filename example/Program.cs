@@ -34,7 +34,6 @@ namespace Example
                 container.ComposeExportedValue<IAuditTrailManager>(new AuditTrailManager());
                 var manager = container.GetExportedValue<IAcquisitionManager>();
                 var autosampler = container.GetExportedValue<IAutosamplerProvider>();
-                container.GetExportedValue<IMessageHub>();
 
                 Connect(manager);
                 ShowDevices(manager);
