@@ -210,12 +210,15 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
 
         /// <summary>
         /// This is async void: callers cannot await it, and it returns before the remote Disconnect
-        /// finishes. The connected flag is cleared first, so other calls see the manager as
-        /// disconnected at once.
+        /// finishes. The connected flag and the service reference are cleared first, so other calls
+        /// see the manager as disconnected at once.
         /// </summary>
         public async void DisconnectFromAcquisitionService()
         {
             AnyConfiguredDevices = false;
+            // The service reference is cleared before the remote call, even when the manager was
+            // not connected, so a connect made while that call runs keeps its own reference.
+            _acqService = null;
             if (IsConnected)
             {
                 // The flag is cleared before the remote call, so a failing or slow Disconnect
@@ -233,9 +236,6 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
                     }
                 }).ConfigureAwait(false);
             }
-            // The service reference is cleared even when the manager was not connected, so the
-            // next connect always has to set it again.
-            _acqService = null;
         }
 
         /// <summary>
@@ -502,8 +502,12 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
             // name given in the experiment settings.
             var experimentSettingsData = experimentSettingsModel;
             // CFR auditing data.
-            var cfrAuditData = new CfrAuditData(WindowsIdentity.GetCurrent().Name, experimentSettingsData.UserName,
-                Environment.MachineName, AppStrings.ApplicationName, _auditTrailManager.DatasetName, string.Empty);
+            CfrAuditData cfrAuditData;
+            using (var windowsIdentity = WindowsIdentity.GetCurrent())
+            {
+                cfrAuditData = new CfrAuditData(windowsIdentity.Name, experimentSettingsData.UserName,
+                    Environment.MachineName, AppStrings.ApplicationName, _auditTrailManager.DatasetName, string.Empty);
+            }
 
             // No valid instrument selected so quit.
             if (string.IsNullOrWhiteSpace(ActiveNamedInstrumentConfiguration))
@@ -568,17 +572,18 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
                     };
                 }
 
-                // Create Acquisition Sample list from the specified user samples.
+                // Create Acquisition Sample list from the specified user samples. Empty vial
+                // positions at the end of the range are left out, so the shutdown sample follows
+                // the last row that has a path.
                 var lastRowNumber = zeroStartSeqLine + canDoNumber - 1;
+                while (lastRowNumber >= zeroStartSeqLine && null == cfrSampleInfoObject[lastRowNumber].Path) { lastRowNumber--; }
                 // Row numbers given to converted samples are one-based and count only rows that
                 // have a path. Skipped empty vials do not use up a number.
                 var rowNumber = zeroStartSeqLine + 1;
 
                 for (var outerIndex = zeroStartSeqLine; outerIndex <= lastRowNumber; outerIndex++)
                 {
-                    // A null Path marks an empty vial position. Because of the continue, an empty
-                    // first or last row also skips the startup or shutdown sample attached to that
-                    // row.
+                    // A null Path marks an empty vial position.
                     if (null == cfrSampleInfoObject[outerIndex].Path)
                     {
                         // Empty vial position -- ignore.
@@ -591,8 +596,8 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
                     // never reuses sample IDs.
                     sample.Id = Guid.NewGuid();
 
-                    // If we are at the beginning, add the startup sample if any.
-                    if (outerIndex == zeroStartSeqLine && startupSample != null)
+                    // If we are at the first sample, add the startup sample if any.
+                    if (acqSamples.Count == 0 && startupSample != null)
                     {
                         // The startup sample goes ahead of the first user sample. It receives its
                         // Id only when it is actually added.
@@ -634,10 +639,10 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
                 SequencePrivateMetadataJson = sequencePrivateMetadata.Serialize()
             };
 
-            // This call uses _acqService directly. It is only assigned after a successful connect
-            // and is set to null again on disconnect.
-            return _acqService.SubmitSequence(_activeNamedInstrumentConfiguration, acqSequence, experimentSettingsData.Priority,
-                false, cfrAuditData);
+            // _acqService is only assigned after a successful connect and is set to null again on
+            // disconnect; without it the sequence is not submitted.
+            return _acqService?.SubmitSequence(_activeNamedInstrumentConfiguration, acqSequence, experimentSettingsData.Priority,
+                false, cfrAuditData) ?? false;
         }
 
         #region Device Status
@@ -723,6 +728,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
             var key = Registry.LocalMachine;
             var regEntryKey = key.OpenSubKey(RegTopLevelMsSimulatorKey);
             var dataLocation = regEntryKey?.GetValue(RegSimSourceLocationKey) as string;
+            regEntryKey?.Dispose();
             if (!string.IsNullOrWhiteSpace(dataLocation))
             {
                 return dataLocation;
@@ -736,8 +742,8 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
         #region Monitor Acquisition Service
 
         /// <summary>
-        /// This cancels any earlier monitor before starting a new one. The token only stops the
-        /// task if it has not started yet; an earlier loop that is already running keeps going.
+        /// This cancels any earlier monitor before starting a new one. An earlier loop that is
+        /// already running stops before its next attempt, without disconnecting.
         /// </summary>
         public void MonitorAcquisitionServiceStartEvent(bool isResumedState)
         {
@@ -752,12 +758,13 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
             // pause to let the Acquisition Service to be ready to restart
             Thread.Sleep(_2SecTimeSpan);
 
+            var cancellationToken = _monitorAcquisitionServiceStartEventTokenSource.Token;
             Task.Run(() =>
             {
                 var isSucceeded = false;
-                // The loop retries without limit until a connect succeeds. Each failure waits
-                // about five seconds.
-                while (!isSucceeded)
+                // The loop retries until a connect succeeds or a newer monitor cancels it. Each
+                // failure waits about five seconds.
+                while (!isSucceeded && !cancellationToken.IsCancellationRequested)
                 {
                     try
                     {
@@ -806,7 +813,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
                     }
                     finally
                     {
-                        if (!isSucceeded)
+                        if (!isSucceeded && !cancellationToken.IsCancellationRequested)
                         {
                             var waitCacheMsg = AcquisitionServiceStrings.AcqSvcServiceBusy;
                             RefreshRestartAcquisitionServiceStatus?.Invoke(waitCacheMsg);
@@ -827,7 +834,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
                         _logger?.LogInformation("[AcquisitionManager.MonitorAcquisitionServiceStartEvent] ***End***");
                     }
                 }
-            }, _monitorAcquisitionServiceStartEventTokenSource.Token);
+            }, cancellationToken);
         }
 
         /// <summary>
@@ -904,9 +911,8 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
                         // Failed connect to acquisitionService.
                         _logger?.LogError("AcquisitionManager:ConnectToAcquisitionService: Error: " + errorMsg);
 
-                        // BeginInvoke runs the error handlers asynchronously. It works only when
-                        // the event has a single subscriber.
-                        RequestShowErrorMessage?.BeginInvoke(this, errorMsg, null, null);
+                        // The error handlers run asynchronously, each one of them.
+                        Task.Run(() => RequestShowErrorMessage?.Invoke(this, errorMsg));
                         MonitorAcquisitionServiceStartEvent(false);
                     }
 

@@ -49,6 +49,8 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.Tests
                     manager.DisconnectFromAcquisitionService();
                     Assert.False(manager.IsConnected);
                     Assert.False(manager.AnyConfiguredDevices);
+                    Assert.False(manager.SubmitSequence(Settings(1, 1), Sequence("a"), "Tray A"));
+                    Assert.Empty(AcquisitionServer.Queue);
                 }
             }
             finally
@@ -64,12 +66,14 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.Tests
             {
                 var manager = host.Manager;
                 string error = null;
+                var errors = 0;
                 var statuses = new ConcurrentQueue<string>();
                 manager.RequestShowErrorMessage += (sender, message) => error = message;
+                manager.RequestShowErrorMessage += (sender, message) => Interlocked.Increment(ref errors);
                 manager.RefreshRestartAcquisitionServiceStatus += statuses.Enqueue;
 
                 manager.ConnectToAcquisitionService(TimeSpan.FromSeconds(30));
-                TestHost.Eventually(() => error != null);
+                TestHost.Eventually(() => error != null && errors == 1);
                 Assert.Equal("There is no instrument configured.\n", error);
                 Assert.False(manager.IsConnected);
 
@@ -172,9 +176,13 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.Tests
                 Assert.True(manager.SubmitSequence(Settings(0, 1), Sequence("a", "b"), "Tray A"));
                 Assert.Equal(new[] { null, "a", null }, AcquisitionServer.Queue.Last().Samples.Select(s => s.RawFileName));
 
-                // An empty first row takes its startup sample with it.
+                // The startup and shutdown samples go around the rows that have a path.
                 Assert.True(manager.SubmitSequence(Settings(1, 2), Sequence(null, "b"), "Tray A"));
-                Assert.Equal(new[] { "b", null }, AcquisitionServer.Queue.Last().Samples.Select(s => s.RawFileName));
+                Assert.Equal(new[] { null, "b", null }, AcquisitionServer.Queue.Last().Samples.Select(s => s.RawFileName));
+                Assert.True(manager.SubmitSequence(Settings(1, 3), Sequence("a", "b", null), "Tray A"));
+                samples = AcquisitionServer.Queue.Last().Samples;
+                Assert.Equal(new[] { null, "a", "b", null }, samples.Select(s => s.RawFileName));
+                Assert.True(samples.Last().IsShutDownMethod);
 
                 // A range past the end submits the sequence without samples.
                 Assert.True(manager.SubmitSequence(Settings(1, 3), Sequence("a", "b"), "Tray A"));
