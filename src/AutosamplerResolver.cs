@@ -104,9 +104,8 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
         /// <inheritdoc />
         public string GetAutosamplerDefaultTrayName()
         {
-            // Cached on first call and not cleared by Reload, so a tray name read before a
-            // different autosampler connects is kept. With no autosampler the empty string is
-            // cached too.
+            // Cached on first call until Reload clears it. With no autosampler the empty string
+            // is cached too.
             if (_autosamplerDefaultTrayName == null)
             {
                 _autosamplerDefaultTrayName = HasAutosampler ? _virAutosamplerAccessor.GetAutosamplerDefaultTrayName() : string.Empty;
@@ -130,7 +129,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
         public double GetInjectionVolumeDefault()
         {
             // Cached like the tray name: the first value, 10 ul when no autosampler is present,
-            // survives later reloads.
+            // is kept until the next Reload.
             if (!_injectionVolumeDefault.HasValue)
             {
                 _injectionVolumeDefault = HasAutosampler ? _virAutosamplerAccessor.GetInjectionVolumeDefault() : DefaultInjVol;
@@ -200,8 +199,11 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
         /// <inheritdoc />
         public void Reload()
         {
-            // Called when we need to check the new autosampler connected
+            // Called when we need to check the new autosampler connected; its defaults are read
+            // anew.
             GetAutosamplerAccessorClient();
+            _injectionVolumeDefault = null;
+            _autosamplerDefaultTrayName = null;
         }
         #endregion
 

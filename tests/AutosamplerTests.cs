@@ -73,6 +73,12 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.Tests
                 Assert.Equal("1", autosampler.GetNextAutosamplerVial("s0000", string.Empty));
                 Assert.False(autosampler.HasTrayDialog());
                 Assert.True(autosampler.ValidateVial("anything", "any tray", true, "s1"));
+
+                // Once an autosampler connects, Reload reads its defaults.
+                ConfiguredAutosampler();
+                autosampler.Reload();
+                Assert.Equal("Rack A", autosampler.GetAutosamplerDefaultTrayName());
+                Assert.Equal(5, autosampler.GetInjectionVolumeDefault());
             }
 
             using (var host = new TestHost(ConfiguredAutosampler))
@@ -105,6 +111,15 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.Tests
                 Assert.Equal("P1:A2", autosampler.GetNextAutosamplerVial("P1:A1", string.Empty));
                 Assert.True(autosampler.ValidateVial("P1:A2", string.Empty, false, "s1"));
                 Assert.False(autosampler.ValidateVial("P1:C1", string.Empty, false, "s1"));
+
+                // Reloading the autosampler leaves the other subscribers of the shared hub in place.
+                using (var received = new ManualResetEventSlim())
+                {
+                    host.Hub.Subscribe<PaperSprayPlateInfoResponse>("other", (message, time) => received.Set());
+                    autosampler.Reload();
+                    Send(Plates(false, "P2:A1"));
+                    Assert.True(received.Wait(TimeSpan.FromSeconds(20)));
+                }
             }
         }
 

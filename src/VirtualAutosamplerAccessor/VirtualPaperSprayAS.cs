@@ -108,101 +108,111 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.VirtualAutosamplerAcce
         // Otherwise returns the next order
         public string GetNextAutosamplerVial(string currentVial, string plateName)
         {
-            // A non-blank vial below the minimum length is an error; a blank one means "give the
-            // first vial".
-            if (!string.IsNullOrWhiteSpace(currentVial) && currentVial.Length < MinVialLength)
+            // The strip lists are read under the lock that the response handler holds while it
+            // replaces them.
+            lock (_lockRdrWtr)
             {
-                _logger?.LogError($"currentVial invalid: {currentVial}");
-                return string.Empty;
-            }
+                // A non-blank vial below the minimum length is an error; a blank one means "give the
+                // first vial".
+                if (!string.IsNullOrWhiteSpace(currentVial) && currentVial.Length < MinVialLength)
+                {
+                    _logger?.LogError($"currentVial invalid: {currentVial}");
+                    return string.Empty;
+                }
 
-            var result = string.Empty;
-            var curVial = currentVial?.ToUpper() ?? string.Empty;
-            if (string.IsNullOrWhiteSpace(curVial))
-            {
-                if (_plateStrips != null && _plateStrips.Length > 0)
+                var result = string.Empty;
+                var curVial = currentVial?.ToUpper() ?? string.Empty;
+                if (string.IsNullOrWhiteSpace(curVial))
                 {
-                    return _plateStrips[0];
+                    if (_plateStrips != null && _plateStrips.Length > 0)
+                    {
+                        return _plateStrips[0];
+                    }
+                    if (_allPlateStrips != null && _allPlateStrips.Length > 0)
+                    {
+                        return _allPlateStrips[0];
+                    }
                 }
-                if (_allPlateStrips != null && _allPlateStrips.Length > 0)
+                else if (_isElevatorModulePresent && _plateStrips != null && _plateStrips.Length > 0)
                 {
-                    return _allPlateStrips[0];
+                    // With an elevator and a reported plate list, plate strips start with 'P' and
+                    // everything else is looked up in the barcode strip list.
+                    result = curVial[0] == 'P' ? FindNextVial(curVial, _plateStrips, _isElevatorModulePresent) : FindNextVial(curVial, _barcodeStrips, _isElevatorModulePresent);
                 }
+                else
+                {
+                    // Without a plate list, barcodes are computed rather than looked up, e.g. "X:A3"
+                    // gives "X:A4".
+                    result = curVial[0] == 'P' ? FindNextVial(curVial, _allPlateStrips, _isElevatorModulePresent) : GetNextBarcodeStrip(curVial, _isElevatorModulePresent);
+                }
+                return result;
             }
-            else if (_isElevatorModulePresent && _plateStrips != null && _plateStrips.Length > 0)
-            {
-                // With an elevator and a reported plate list, plate strips start with 'P' and
-                // everything else is looked up in the barcode strip list.
-                result = curVial[0] == 'P' ? FindNextVial(curVial, _plateStrips, _isElevatorModulePresent) : FindNextVial(curVial, _barcodeStrips, _isElevatorModulePresent);
-            }
-            else
-            {
-                // Without a plate list, barcodes are computed rather than looked up, e.g. "X:A3"
-                // gives "X:A4".
-                result = curVial[0] == 'P' ? FindNextVial(curVial, _allPlateStrips, _isElevatorModulePresent) : GetNextBarcodeStrip(curVial, _isElevatorModulePresent);
-            }
-            return result;
         }
 
         public TrayValidationResult ValidateVial(string curVial, string trayName, bool isInAcquisition, string curId, ConcurrentDictionary<string, string> usedValidVials)
         {
-            try
+            // The strip lists are read under the lock that the response handler holds while it
+            // replaces them.
+            lock (_lockRdrWtr)
             {
-                var curVialUpper = curVial?.ToUpper() ?? string.Empty;
-
-                if ((string.IsNullOrWhiteSpace(curVial)) || (curVial.Length < MinVialLength))
+                try
                 {
-                    return TrayValidationResult.InvalidOrUsed;
-                }
+                    var curVialUpper = curVial?.ToUpper() ?? string.Empty;
 
-                // Usage checks only apply when a caller id is given and at least one vial is
-                // already in use.
-                if (!string.IsNullOrWhiteSpace(curId) && ((usedValidVials != null) && (usedValidVials.Count > 0)))
-                {
-                    if (usedValidVials.TryGetValue(curVialUpper, out var tmpId))
-                    {
-                        // A vial already held by the same id stays valid, so revalidating one's
-                        // own vial does not fail.
-                        return (tmpId == curId) ? TrayValidationResult.Valid : TrayValidationResult.InvalidOrUsed;
-                    }
-
-                    // A plate strip and its paired barcode count as one position; if the partner
-                    // is held by another id, this one is taken too.
-                    if (_plateNameMap.TryGetValue(curVialUpper, out var tmpBarcode) && (!string.IsNullOrWhiteSpace(tmpBarcode)) && (usedValidVials.TryGetValue(tmpBarcode, out tmpId)) && (tmpId != curId))
+                    if ((string.IsNullOrWhiteSpace(curVial)) || (curVial.Length < MinVialLength))
                     {
                         return TrayValidationResult.InvalidOrUsed;
                     }
 
-                    // Without an elevator, every vial must be on the same side (first letter after
-                    // the colon) as the first used vial.
-                    if (!_isElevatorModulePresent && (!IsSameSide(usedValidVials.Keys.ElementAt(0), curVialUpper)))
+                    // Usage checks only apply when a caller id is given and at least one vial is
+                    // already in use.
+                    if (!string.IsNullOrWhiteSpace(curId) && ((usedValidVials != null) && (usedValidVials.Count > 0)))
                     {
-                        return TrayValidationResult.InvalidOrUsed;
-                    }
-                }
+                        if (usedValidVials.TryGetValue(curVialUpper, out var tmpId))
+                        {
+                            // A vial already held by the same id stays valid, so revalidating one's
+                            // own vial does not fail.
+                            return (tmpId == curId) ? TrayValidationResult.Valid : TrayValidationResult.InvalidOrUsed;
+                        }
 
-                bool result;
-                // A reported plate list takes precedence over the elevator flag; both lists were
-                // filled together in the handler.
-                if (_plateStrips.Length > 0)
-                {
-                    result = curVialUpper[0] == 'P' ? _plateStrips.Contains(curVialUpper) : _barcodeStrips.Contains(curVialUpper);
+                        // A plate strip and its paired barcode count as one position; if the partner
+                        // is held by another id, this one is taken too.
+                        if (_plateNameMap.TryGetValue(curVialUpper, out var tmpBarcode) && (!string.IsNullOrWhiteSpace(tmpBarcode)) && (usedValidVials.TryGetValue(tmpBarcode, out tmpId)) && (tmpId != curId))
+                        {
+                            return TrayValidationResult.InvalidOrUsed;
+                        }
+
+                        // Without an elevator, every vial must be on the same side (first letter after
+                        // the colon) as the first used vial.
+                        if (!_isElevatorModulePresent && (!IsSameSide(usedValidVials.Keys.ElementAt(0), curVialUpper)))
+                        {
+                            return TrayValidationResult.InvalidOrUsed;
+                        }
+                    }
+
+                    bool result;
+                    // A reported plate list takes precedence over the elevator flag; both lists were
+                    // filled together in the handler.
+                    if (_plateStrips.Length > 0)
+                    {
+                        result = curVialUpper[0] == 'P' ? _plateStrips.Contains(curVialUpper) : _barcodeStrips.Contains(curVialUpper);
+                    }
+                    else if (_isElevatorModulePresent)
+                    {
+                        result = curVialUpper[0] == 'P' ? _allPlateStrips.Contains(curVialUpper) : IsValidBarcodeFormat(curVialUpper);
+                    }
+                    else
+                    {
+                        result = (curVialUpper[0] == 'P') ? PlateValidationNoElevator(curVialUpper, usedValidVials) : BarcodeValidationNoElevator(curVialUpper, usedValidVials, curId);
+                    }
+                    return result ? TrayValidationResult.Valid : TrayValidationResult.InvalidOrUsed;
                 }
-                else if (_isElevatorModulePresent)
+                catch(Exception ex)
                 {
-                    result = curVialUpper[0] == 'P' ? _allPlateStrips.Contains(curVialUpper) : IsValidBarcodeFormat(curVialUpper);
+                    _logger?.LogError(ex);
                 }
-                else
-                {
-                    result = (curVialUpper[0] == 'P') ? PlateValidationNoElevator(curVialUpper, usedValidVials) : BarcodeValidationNoElevator(curVialUpper, usedValidVials, curId);
-                }
-                return result ? TrayValidationResult.Valid : TrayValidationResult.InvalidOrUsed;
+                return TrayValidationResult.InvalidOrUsed;
             }
-            catch(Exception ex)
-            {
-                _logger?.LogError(ex);
-            }
-            return TrayValidationResult.InvalidOrUsed;
         }
         #endregion
 
@@ -500,9 +510,9 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.VirtualAutosamplerAcce
                 {
                     _isDisposed = true;
                     ClearInternalPaperSprayInfo();
-                    // The hub is disposed here, which also clears the subscriptions of every
-                    // subscriber sharing it.
-                    _msgHub?.Dispose();
+                    // The hub is shared with other subscribers, so only this subscription is
+                    // removed from it.
+                    _msgHub?.Unsubscribe<PaperSprayPlateInfoResponse>(typeof(VirtualPaperSprayAS).FullName);
                 }
                 catch (Exception ex)
                 {
