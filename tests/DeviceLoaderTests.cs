@@ -66,6 +66,14 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.Tests
                 Assert.True(await unload);
                 Assert.Equal("Stopped", ConfigInfo.RegAcqSvcOperationStatus);
 
+                // The wait ends after the caller's timeout, and its last poll does not answer the next unload.
+                ConfigInfo.RegAcqSvcOperationStatus = "Acquiring";
+                var watch = Stopwatch.StartNew();
+                Assert.False(loader.UnloadDevices(1));
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(20));
+                ConfigInfo.RegAcqSvcOperationStatus = "Idle";
+                Assert.True(loader.UnloadDevices(1));
+
                 Assert.StartsWith("Unable to restart the following program:", loader.KillOrStartTheAcqTraySupportProgram("acqtraytest", true));
             }
         }

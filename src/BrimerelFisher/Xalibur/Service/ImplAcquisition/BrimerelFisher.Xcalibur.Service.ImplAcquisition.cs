@@ -54,7 +54,7 @@ namespace BrimerelFisher.Xalibur.Service.ImplAcquisition
         /// therefore releases exactly one WaitOne call in WaitOnState or WaitOnRequest.
         /// </summary>
         private readonly AutoResetEvent _finished = new AutoResetEvent(false);
-        private readonly int _timeOutInSeconds = MaxDelayInSeconds;
+        private int _timeOutInSeconds = MaxDelayInSeconds;
         private string _acqSupportTrayExecutable = "BrimerelFisher.Foundation.AcqSupportTray.exe";
 
         private bool _disposed;
@@ -126,6 +126,7 @@ namespace BrimerelFisher.Xalibur.Service.ImplAcquisition
                 _acqSupportTrayExecutable = runningProcess.MainModule?.FileName ?? string.Empty;
                 runningProcess.Kill();
                 runningProcess.WaitForExit(5000);
+                runningProcess.Dispose();
             }
 
             if (restartProgram)
@@ -134,12 +135,14 @@ namespace BrimerelFisher.Xalibur.Service.ImplAcquisition
 
                 try
                 {
-                    Process proc = Process.Start(_acqSupportTrayExecutable);
-                    // A null process, or a program that is not idle for input within 5 s, counts
-                    // as a failure. The message says it may still start shortly.
-                    if (!(proc?.WaitForInputIdle(5000) ?? false))
+                    using (Process proc = Process.Start(_acqSupportTrayExecutable))
                     {
-                        error = AcqLocalization.SupportTrayStartIn10Sec;
+                        // A null process, or a program that is not idle for input within 5 s, counts
+                        // as a failure. The message says it may still start shortly.
+                        if (!(proc?.WaitForInputIdle(5000) ?? false))
+                        {
+                            error = AcqLocalization.SupportTrayStartIn10Sec;
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -183,6 +186,9 @@ namespace BrimerelFisher.Xalibur.Service.ImplAcquisition
             {
                 return false;
             }
+
+            // The workers poll for at most this long.
+            _timeOutInSeconds = timeOutInSeconds;
 
             string customMsg = (request == AcqSvcOperationRequest.Stop ? 
                                 AcqLocalization.AcqSvcUnloadingDrivers : AcqLocalization.AcqSvcReloadingDrivers);
@@ -264,6 +270,7 @@ namespace BrimerelFisher.Xalibur.Service.ImplAcquisition
         private bool WaitOnState(AcqSvcOperationRequest request)
         {
             // Ideally, we shouldn't do a "wait" at all, but here we do; sigh....
+            _backgroundWorker?.Dispose();
             _backgroundWorker = new BackgroundWorker {WorkerReportsProgress = true};
             _backgroundWorker.DoWork += WaitOnStateWorker;
             _backgroundWorker.RunWorkerCompleted += BackgroundWorkerRunWorkerCompleted;
@@ -271,10 +278,11 @@ namespace BrimerelFisher.Xalibur.Service.ImplAcquisition
 
             _backgroundWorker.RunWorkerAsync(request);
 
-            // Keeps this thread from continuing until the specified timeout (max 80 seconds) is reached
-            _finished.WaitOne(MaxDelayInSeconds * 1000);
+            // Keeps this thread from continuing until the worker has made its last poll, which is
+            // at most one poll past the timeout
+            _finished.WaitOne();
             // _stateReached is written on the worker thread. It is read here after _finished is
-            // signalled or the wait times out.
+            // signalled.
             return _stateReached;
         }
         /// <summary>
@@ -286,6 +294,7 @@ namespace BrimerelFisher.Xalibur.Service.ImplAcquisition
         private bool WaitOnRequest(AcqSvcOperationRequest request)
         {
             // Ideally, we shouldn't do a "wait" at all, but here we do; sigh....
+            _backgroundWorker?.Dispose();
             _backgroundWorker = new BackgroundWorker { WorkerReportsProgress = true };
             _backgroundWorker.DoWork += WaitOnRequestWorker;
             _backgroundWorker.RunWorkerCompleted += BackgroundWorkerRunWorkerCompleted;
@@ -293,8 +302,9 @@ namespace BrimerelFisher.Xalibur.Service.ImplAcquisition
 
             _backgroundWorker.RunWorkerAsync(request);
 
-            // Keeps this thread from continuing until the specified timeout (max 80 seconds) is reached
-            _finished.WaitOne(MaxDelayInSeconds * 1000);
+            // Keeps this thread from continuing until the worker has made its last poll, which is
+            // at most one poll past the timeout
+            _finished.WaitOne();
             return _stateReached;
         }
         /// <summary>
@@ -321,12 +331,17 @@ namespace BrimerelFisher.Xalibur.Service.ImplAcquisition
             // result. If time runs out, it is still false. Each poll also sleeps one second inside
             // AcquisitionStateReached, so a check can finish up to about a second after the
             // timeout.
-            while (timeToWait > (DateTime.Now - start) && !(_stateReached = AcquisitionStateReached(_stateToWaitFor)))
+            try
             {
-                Thread.Sleep(100);
+                while (timeToWait > (DateTime.Now - start) && !(_stateReached = AcquisitionStateReached(_stateToWaitFor)))
+                {
+                    Thread.Sleep(100);
+                }
             }
-
-            FinalizeProgress();
+            finally
+            {
+                FinalizeProgress();
+            }
         }
         /// <summary>
         /// Polls the Acquisition Service until the requested operation is in effect or the time has elapsed
@@ -341,12 +356,17 @@ namespace BrimerelFisher.Xalibur.Service.ImplAcquisition
             TimeSpan timeToWait = new TimeSpan(0, 0, _timeOutInSeconds);
             // This loop polls with the request overload. Start is satisfied by any status other
             // than "Stopped", and Stop only by "Stopped".
-            while (timeToWait > (DateTime.Now - start) && !(_stateReached = AcquisitionStateReached(_request)))
+            try
             {
-                Thread.Sleep(100);
+                while (timeToWait > (DateTime.Now - start) && !(_stateReached = AcquisitionStateReached(_request)))
+                {
+                    Thread.Sleep(100);
+                }
             }
-
-            FinalizeProgress();
+            finally
+            {
+                FinalizeProgress();
+            }
         }
         /// <summary>
         /// Called to notify any subscribers about the progress being made
@@ -418,9 +438,9 @@ namespace BrimerelFisher.Xalibur.Service.ImplAcquisition
             {
                 if (disposing)
                 {
-                    // Only the most recent worker is disposed. Earlier workers were replaced in
-                    // the field by later ones.
+                    // Earlier workers were disposed when later ones replaced them.
                     _backgroundWorker?.Dispose();
+                    _finished.Dispose();
                 }
 
                 _disposed = true;
