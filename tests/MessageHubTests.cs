@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using BrimerelFisher.Xcalibur.Service.Contract.ViExtDataContracts;
 using BrimerelFisher.Xcalibur.Service.ImplAcquisition.ViExtension;
@@ -36,6 +37,10 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.Tests
                 Assert.True(probe.TryTake(out _, TimeSpan.FromSeconds(20)));
                 Thread.Sleep(500);
                 Assert.Empty(received);
+
+                // A send that fails is logged by the hub, not thrown on a pool thread.
+                peer.RaiseEvent(response, null);
+                TestHost.Eventually(() => host.Logger.Messages.Any(m => m.Contains("null")));
             }
         }
 

@@ -60,24 +60,31 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.ViExtension
         }
 
         /// <summary>
-        /// async void: exceptions thrown in the task cannot be observed by the caller.
+        /// async void: the caller cannot observe a failure in the task, so it is logged there.
         /// </summary>
         public async void RaiseEvent<T>(T dataContractToBeSent, List<RecipientType> recipients)
         {
             EnsureNotNull(dataContractToBeSent);
             await Task.Run(() =>
             {
-                // Blocks a pool thread until the client registers; with no registration the loop
-                // never ends.
-                while (!_viExtClient.Value.IsRegistered())
+                try
                 {
-                    Thread.Sleep(100);
-                }
+                    // Blocks a pool thread until the client registers; with no registration the loop
+                    // never ends.
+                    while (!_viExtClient.Value.IsRegistered())
+                    {
+                        Thread.Sleep(100);
+                    }
 
-                var xmlDataContract = DataSerializer.ToXml(dataContractToBeSent);
-                var message = new VIExtensionMessage(DateTime.Now, _viExtClient.Value.MyPeerType, ExchangeType.Event,
-                    typeof(T).GUID, xmlDataContract);
-                _viExtClient.Value.RaiseEvent(recipients.ConvertTo(), message);
+                    var xmlDataContract = DataSerializer.ToXml(dataContractToBeSent);
+                    var message = new VIExtensionMessage(DateTime.Now, _viExtClient.Value.MyPeerType, ExchangeType.Event,
+                        typeof(T).GUID, xmlDataContract);
+                    _viExtClient.Value.RaiseEvent(recipients.ConvertTo(), message);
+                }
+                catch (Exception ex)
+                {
+                    _logger?.LogError(ex);
+                }
             }).ConfigureAwait(false);
         }
 
@@ -88,6 +95,8 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.ViExtension
                 try
                 {
                     _isDisposed = true;
+                    DataAquisitionClient.EventRaised -= MsgHandlerEventRaised;
+                    DataAquisitionClient.ResponseRaised -= MsgHandlerResponseRaised;
                     if (_viExtClient.IsValueCreated)
                     {
                         _viExtClient.Value?.Dispose();

@@ -43,9 +43,12 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.ViExtension
             {
                 var conSubscriber = new ConcurrentDictionary<string, Subscription>();
                 conSubscriber.TryAdd(subscriberId, new Subscription(subscriberId, messageTypeId, action, messageType));
-                // If another thread added this type first, TryAdd fails and this registration is
-                // lost.
-                _allSubscriptions.TryAdd(messageTypeId, conSubscriber);
+                // If another thread added this type first, TryAdd fails and the registration is
+                // made again into that thread's subscribers.
+                if (!_allSubscriptions.TryAdd(messageTypeId, conSubscriber))
+                {
+                    Register<T>(subscriberId, action);
+                }
             }
         }
 
