@@ -20,8 +20,6 @@ using BrimerelFisher.Xcalibur.Service.ImplAcquisition;
 
 namespace BrimerelFisher.Xalibur.Service.ImplAcquisition
 {
-    #region TFS528461: Moving GUI to Main Co.
-
     /// <summary>
     /// Use this class to load/unload/reset the Drivers, apply Plate and Stage Profiles and create Sequence DataTables.
     /// </summary>
@@ -463,5 +461,4 @@ namespace BrimerelFisher.Xalibur.Service.ImplAcquisition
         /// </summary>
         public event Action<string> ProgressChanged;
     }
-    #endregion
 }
