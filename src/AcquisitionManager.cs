@@ -97,7 +97,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
 
             // The connection state is held as an int (0 or 1) so that Interlocked.Exchange can
             // switch it atomically. IsConnected reads it as 1 meaning connected.
-            _isConnectedToAcquisitionService = 0;
+            _isConnectedToAcquisitionService = AcquisitionConstants.ServiceDisconnected;
         }
         
         ~AcquisitionManager()
@@ -157,7 +157,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
         /// </summary>
         public bool IsConnected
         {
-            get { return _isConnectedToAcquisitionService == 1; }
+            get { return _isConnectedToAcquisitionService == AcquisitionConstants.ServiceConnected; }
         }
 
         /// <summary>
@@ -223,7 +223,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
             {
                 // The flag is cleared before the remote call, so a failing or slow Disconnect
                 // still leaves the manager marked as disconnected.
-                Interlocked.Exchange(ref _isConnectedToAcquisitionService, 0);
+                Interlocked.Exchange(ref _isConnectedToAcquisitionService, AcquisitionConstants.ServiceDisconnected);
                 await Task.Run(() =>
                 {
                     try
@@ -1105,7 +1105,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
                 _acqService = acquisition;
                 // The service reference is set before the connected flag, so a caller that sees
                 // IsConnected can use _acqService.
-                Interlocked.Exchange(ref _isConnectedToAcquisitionService, 1);
+                Interlocked.Exchange(ref _isConnectedToAcquisitionService, AcquisitionConstants.ServiceConnected);
             }
 
             return isEnsuredConnection;
