@@ -500,12 +500,11 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
         {
             // The CFR audit data records both the Windows account running the process and the user
             // name given in the experiment settings.
-            var experimentSettingsData = experimentSettingsModel;
             // CFR auditing data.
             CfrAuditData cfrAuditData;
             using (var windowsIdentity = WindowsIdentity.GetCurrent())
             {
-                cfrAuditData = new CfrAuditData(windowsIdentity.Name, experimentSettingsData.UserName,
+                cfrAuditData = new CfrAuditData(windowsIdentity.Name, experimentSettingsModel.UserName,
                     Environment.MachineName, AppStrings.ApplicationName, _auditTrailManager.DatasetName, string.Empty);
             }
 
@@ -518,22 +517,21 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
             // StartRowNumber is one-based and becomes a zero-based index here, clamped so that a
             // row of 0 or below starts at the first sample. For example, a start row of 3 gives
             // index 2.
-            var zeroStartSeqLine = Math.Max(0, experimentSettingsData.StartRowNumber - 1);
+            var zeroStartSeqLine = Math.Max(0, experimentSettingsModel.StartRowNumber - 1);
             // This is the number of rows to take, counted from the zero-based start. For rows 3 to
             // 10 it gives 10 - 2 = 8 rows, which are indices 2 to 9. When the start is index 0
             // both arguments are equal, so the count is EndRowNumber.
-            var canDoNumber = Math.Min(experimentSettingsData.EndRowNumber, experimentSettingsData.EndRowNumber - zeroStartSeqLine);
+            var canDoNumber = Math.Min(experimentSettingsModel.EndRowNumber, experimentSettingsModel.EndRowNumber - zeroStartSeqLine);
 
-            var namedInstConfgSelectedIndex = experimentSettingsData.NamedInstConfgSelectedIndex;
-            var seqParameters = new AcquisitionParameters(experimentSettingsData.UserName, experimentSettingsData.StartWhenReady,
-                experimentSettingsData.SystemPowerScheme.ToDeviceOperatingMode(), experimentSettingsData.AcquisitionDevices,
-                namedInstConfgSelectedIndex, selectedTrayName, sequenceData.Info.UserLabel)
+            var seqParameters = new AcquisitionParameters(experimentSettingsModel.UserName, experimentSettingsModel.StartWhenReady,
+                experimentSettingsModel.SystemPowerScheme.ToDeviceOperatingMode(), experimentSettingsModel.AcquisitionDevices,
+                experimentSettingsModel.NamedInstConfgSelectedIndex, selectedTrayName, sequenceData.Info.UserLabel)
             {
                 OriginalSequenceFileName = sequenceData.SequenceFileName,
-                PreAcquisitionProgram = new Foundation.Acquisition.Program(experimentSettingsData.PreAcquisitionProgram,
-                    experimentSettingsData.PreAcquisitionSynchronous),
-                PostAcquisitionProgram = new Foundation.Acquisition.Program(experimentSettingsData.PostAcquisitionProgram,
-                    experimentSettingsData.PostAcquisitionSynchronous),
+                PreAcquisitionProgram = new Foundation.Acquisition.Program(experimentSettingsModel.PreAcquisitionProgram,
+                    experimentSettingsModel.PreAcquisitionSynchronous),
+                PostAcquisitionProgram = new Foundation.Acquisition.Program(experimentSettingsModel.PostAcquisitionProgram,
+                    experimentSettingsModel.PostAcquisitionSynchronous),
                 FinalDestinationFolder = string.Empty
             };
 
@@ -548,7 +546,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
             if (zeroStartSeqLine >= 0 && zeroStartSeqLine + canDoNumber <= cfrSampleInfoObject.Count)
             {
                 // Get the startup/shutdown methods from the Default method for the instrument.
-                var startupMethod = experimentSettingsData.StartupInstrumentMethod;
+                var startupMethod = experimentSettingsModel.StartupInstrumentMethod;
                 AcquisitionSample startupSample = null;
                 if (!string.IsNullOrEmpty(startupMethod))
                 {
@@ -560,7 +558,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
                     };
                 }
 
-                var shutdownMethod = experimentSettingsData.ShutdownInstrumentMethod;
+                var shutdownMethod = experimentSettingsModel.ShutdownInstrumentMethod;
                 AcquisitionSample shutdownSample = null;
                 if (!string.IsNullOrEmpty(shutdownMethod))
                 {
@@ -621,14 +619,14 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
 
             var sequencePrivateMetadata = new OtherSubmitSequenceData()
             {
-                StartSequenceRowNumber = experimentSettingsData.StartRowNumber,
-                EndSequenceRowNumber = experimentSettingsData.EndRowNumber,
-                QualitativeProcess = experimentSettingsData.UseQualitativeProcess,
-                QuantitativeProcess = experimentSettingsData.UseQuantitativeProcess,
-                Reports = experimentSettingsData.GenerateReports,
-                Programs = experimentSettingsData.UsePrograms,
-                QuantitativeSummary = experimentSettingsData.UseQuantitativeSummaryProcess,
-                IsAcquireXSubmission = experimentSettingsData.IsAcquireXSubmission,
+                StartSequenceRowNumber = experimentSettingsModel.StartRowNumber,
+                EndSequenceRowNumber = experimentSettingsModel.EndRowNumber,
+                QualitativeProcess = experimentSettingsModel.UseQualitativeProcess,
+                QuantitativeProcess = experimentSettingsModel.UseQuantitativeProcess,
+                Reports = experimentSettingsModel.GenerateReports,
+                Programs = experimentSettingsModel.UsePrograms,
+                QuantitativeSummary = experimentSettingsModel.UseQuantitativeSummaryProcess,
+                IsAcquireXSubmission = experimentSettingsModel.IsAcquireXSubmission,
             };
 
             // Now create the sequence object we are going to send to the acquisition service.
@@ -641,7 +639,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
 
             // _acqService is only assigned after a successful connect and is set to null again on
             // disconnect; without it the sequence is not submitted.
-            return _acqService?.SubmitSequence(_activeNamedInstrumentConfiguration, acqSequence, experimentSettingsData.Priority,
+            return _acqService?.SubmitSequence(_activeNamedInstrumentConfiguration, acqSequence, experimentSettingsModel.Priority,
                 false, cfrAuditData) ?? false;
         }
 
@@ -725,8 +723,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
         /// </summary>
         public string GetSimSourceDataLocation()
         {
-            var key = Registry.LocalMachine;
-            var regEntryKey = key.OpenSubKey(RegTopLevelMsSimulatorKey);
+            var regEntryKey = Registry.LocalMachine.OpenSubKey(RegTopLevelMsSimulatorKey);
             var dataLocation = regEntryKey?.GetValue(RegSimSourceLocationKey) as string;
             regEntryKey?.Dispose();
             if (!string.IsNullOrWhiteSpace(dataLocation))

@@ -284,9 +284,8 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
             {
                 // Names are compared without regard to case. If listing fails, the service counts
                 // as absent and its monitor never starts.
-                var result = ServiceController.GetServices()
+                return ServiceController.GetServices()
                     .FirstOrDefault(s => string.Equals(s.ServiceName, serviceName, StringComparison.OrdinalIgnoreCase)) != null;
-                return result;
             }
             catch (Exception e)
             {
