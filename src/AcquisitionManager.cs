@@ -521,7 +521,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
             // This is the number of rows to take, counted from the zero-based start. For rows 3 to
             // 10 it gives 10 - 2 = 8 rows, which are indices 2 to 9. When the start is index 0
             // both arguments are equal, so the count is EndRowNumber.
-            var canDoNumber = Math.Min(experimentSettingsModel.EndRowNumber, experimentSettingsModel.EndRowNumber - zeroStartSeqLine);
+            var rowCount = Math.Min(experimentSettingsModel.EndRowNumber, experimentSettingsModel.EndRowNumber - zeroStartSeqLine);
 
             var seqParameters = new AcquisitionParameters(experimentSettingsModel.UserName, experimentSettingsModel.StartWhenReady,
                 experimentSettingsModel.SystemPowerScheme.ToDeviceOperatingMode(), experimentSettingsModel.AcquisitionDevices,
@@ -543,7 +543,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
             // Samples are built only when the requested range fits inside the sequence. If the
             // range runs past the end, no samples are added, but the sequence is still submitted
             // with an empty sample collection.
-            if (zeroStartSeqLine >= 0 && zeroStartSeqLine + canDoNumber <= cfrSampleInfoObject.Count)
+            if (zeroStartSeqLine >= 0 && zeroStartSeqLine + rowCount <= cfrSampleInfoObject.Count)
             {
                 // Get the startup/shutdown methods from the Default method for the instrument.
                 var startupMethod = experimentSettingsModel.StartupInstrumentMethod;
@@ -573,23 +573,23 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
                 // Create Acquisition Sample list from the specified user samples. Empty vial
                 // positions at the end of the range are left out, so the shutdown sample follows
                 // the last row that has a path.
-                var lastRowNumber = zeroStartSeqLine + canDoNumber - 1;
+                var lastRowNumber = zeroStartSeqLine + rowCount - 1;
                 while (lastRowNumber >= zeroStartSeqLine && null == cfrSampleInfoObject[lastRowNumber].Path) { lastRowNumber--; }
                 // Row numbers given to converted samples are one-based and count only rows that
                 // have a path. Skipped empty vials do not use up a number.
                 var rowNumber = zeroStartSeqLine + 1;
 
-                for (var outerIndex = zeroStartSeqLine; outerIndex <= lastRowNumber; outerIndex++)
+                for (var rowIndex = zeroStartSeqLine; rowIndex <= lastRowNumber; rowIndex++)
                 {
                     // A null Path marks an empty vial position.
-                    if (null == cfrSampleInfoObject[outerIndex].Path)
+                    if (null == cfrSampleInfoObject[rowIndex].Path)
                     {
                         // Empty vial position -- ignore.
                         continue;
                     }
 
                     // Convert the source sample (which already has the right path).
-                    var sample = cfrSampleInfoObject[outerIndex].ConvertSample(rowNumber++);
+                    var sample = cfrSampleInfoObject[rowIndex].ConvertSample(rowNumber++);
                     // Each converted sample gets a fresh Id, so submitting the same sequence twice
                     // never reuses sample IDs.
                     sample.Id = Guid.NewGuid();
@@ -607,7 +607,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
                     acqSamples.Add(new AcquisitionSample(sample));
 
                     // If we are at the end, add the shutdown sample if any.
-                    if (outerIndex == lastRowNumber && shutdownSample != null)
+                    if (rowIndex == lastRowNumber && shutdownSample != null)
                     {
                         // The shutdown sample goes after the last user sample, so the run order is
                         // startup, samples, shutdown.
@@ -1025,7 +1025,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
         /// <returns>True if successfully connect to the acquisitionService</returns>
         private bool EstablishAcquisitionServiceConnection(string computerName, int tcpPort, bool shouldThrowExceptionOnError)
         {
-            var exception = new StringBuilder();
+            var errorMessages = new StringBuilder();
             var isEnsuredConnection = false;
             IAcquisition acquisition = null;
 
@@ -1040,61 +1040,61 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
             try
             {
                 acquisition = AcquisitionService.GetServer(_computerName);
-                var instrumentName = GetInstrumentName();
+                var instrumentNames = GetInstrumentNames();
 
                 if (acquisition == null)
                 {
                     _logger.LogError("ConnectToAcquisitionService: AcquisitionService.GetServer() - returned NULL but did not cause an Exception");
-                    exception.Append(ErrorStrings.AcqServiceNotAvailable);
+                    errorMessages.Append(ErrorStrings.AcqServiceNotAvailable);
                 }
                 else
                 {
                     try
                     {
-                        if (instrumentName == null)
+                        if (instrumentNames == null)
                         {
-                            exception.Append(ErrorStrings.AcqServiceNotAvailable);
+                            errorMessages.Append(ErrorStrings.AcqServiceNotAvailable);
                         }
-                        else if (instrumentName.Length == 0)
+                        else if (instrumentNames.Length == 0)
                         {
                             _logger.LogError("ConnectToAcquisitionService: There is no instrument configured.");
-                            exception.Append("There is no instrument configured.\n");
+                            errorMessages.Append("There is no instrument configured.\n");
                         }
                         else
                         {
                             // Only the first configured instrument is used as the active
                             // configuration.
-                            _activeNamedInstrumentConfiguration = instrumentName[0];
+                            _activeNamedInstrumentConfiguration = instrumentNames[0];
                             isEnsuredConnection = true;
                         }
                     }
                     catch (System.Net.Sockets.SocketException ex)
                     {
                         _logger.LogError("ConnectToAcquisitionService: acquisitionService.GetInstrumentNames() - Exception thrown\n" + ex.ToMessageAndCompleteStacktrace());
-                        exception.Append(ErrorStrings.AcqServiceNotAvailable);
+                        errorMessages.Append(ErrorStrings.AcqServiceNotAvailable);
                     }
                 }
             }
             catch (SystemException ex)
             {
                 _logger.LogError("ConnectToAcquisitionService: acquisitionService.GetServer() - Exception thrown\n" + ex.ToMessageAndCompleteStacktrace());
-                exception.Append(ErrorStrings.AcqServiceNotAvailableRetry);
+                errorMessages.Append(ErrorStrings.AcqServiceNotAvailableRetry);
             }
             catch (Exception ex)
             {
                 _logger.LogError("ConnectToAcquisitionService: acquisitionService.GetServer() - Exception thrown\n" + ex.ToMessageAndCompleteStacktrace());
-                exception.Append(ErrorStrings.AcqServiceNotAvailableRetry);
+                errorMessages.Append(ErrorStrings.AcqServiceNotAvailableRetry);
             }
 
             // Check for any errors on connect
-            if (exception.Length > 0)
+            if (errorMessages.Length > 0)
             {
                 // On failure the manager is left disconnected. The return value is false whether
                 // or not an exception is thrown.
                 DisconnectFromAcquisitionService();
                 if (shouldThrowExceptionOnError)
                 {
-                    throw (new Exception(exception.ToString()));
+                    throw (new Exception(errorMessages.ToString()));
                 }
             }
             else
@@ -1112,7 +1112,7 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition
         /// This method to retrieve the configured instrument names from the system monitor.
         /// </summary>
         /// <returns>Instrument names, or an empty array</returns>
-        private string[] GetInstrumentName()
+        private string[] GetInstrumentNames()
         {
             // This blocks on the remote call. A null system info yields an empty array, which the
             // caller reports as no configured instrument.

@@ -340,16 +340,16 @@ namespace BrimerelFisher.Xcalibur.Service.ImplAcquisition.VirtualAutosamplerAcce
                 if (currentBarcodeStrip.Contains(ColonDelimiter))
                 {
                     var barcodeStripLen = currentBarcodeStrip.Length;
-                    var commaPos = currentBarcodeStrip.IndexOf(ColonDelimiter);
-                    if (commaPos + 1 < barcodeStripLen)
+                    var colonPos = currentBarcodeStrip.IndexOf(ColonDelimiter);
+                    if (colonPos + 1 < barcodeStripLen)
                     {
                         // Index 1 of the whole string must match the letter after the colon, and
                         // both must be 'A' or 'B' or below them.
                         var stripChar = currentBarcodeStrip[1];
-                        var baseStripChar = currentBarcodeStrip[commaPos + 1];
+                        var baseStripChar = currentBarcodeStrip[colonPos + 1];
                         // GetNextStripNum adds one, so subtracting gives the actual strip number,
                         // which must be 1 to 12.
-                        var stripNum = GetNextStripNum(currentBarcodeStrip.Substring(commaPos + 1)) - 1;
+                        var stripNum = GetNextStripNum(currentBarcodeStrip.Substring(colonPos + 1)) - 1;
                         if ((stripNum <= 0) || (stripNum > MaxStripLimit))
                         {
                             return false;
